@@ -105,6 +105,11 @@ namespace CyUSB
             }
         }
 
+        internal static bool IsPlugged(USBDevice device)
+        {
+            return PluggedDevices.Contains(device);
+        }
+
         internal static void Plug(USBDevice device, bool attached)
         {
             USBDeviceList[] lists;

@@ -11,7 +11,6 @@ namespace CyUSB
     {
         private readonly object _lock = new object();
         private readonly CyUSBDevice _usbDevice = new CyUSBDevice();
-        private bool _isPlugged;
         private bool _isRadiationDetected;
         // The GET_SENSOR_INFO reply; null while no sensor is plugged in.
         private byte[] _sensorInfo;
@@ -36,14 +35,12 @@ namespace CyUSB
         /// <summary>Plugs the device in, raising DeviceAttached on every live list.</summary>
         public void Plug()
         {
-            _isPlugged = true;
             USBDeviceList.Plug(_usbDevice, true);
         }
 
         /// <summary>Unplugs the device, raising DeviceRemoved on every live list.</summary>
         public void Unplug()
         {
-            _isPlugged = false;
             USBDeviceList.Plug(_usbDevice, false);
         }
 
@@ -86,7 +83,7 @@ namespace CyUSB
         {
             lock (_lock)
             {
-                if (!_isPlugged || request.Target != CyConst.TGT_DEVICE || request.ReqType != CyConst.REQ_VENDOR)
+                if (!USBDeviceList.IsPlugged(_usbDevice) || request.Target != CyConst.TGT_DEVICE || request.ReqType != CyConst.REQ_VENDOR)
                 {
                     return false;
                 }
