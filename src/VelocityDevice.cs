@@ -301,7 +301,7 @@ namespace VelocityUSB
                     VelocityDeviceState state = (VelocityDeviceState)status.State;
                     // Re-arming is skipped when detection is already active. The result is 1
                     // whenever a device and a status exist, even with no sensor connected.
-                    if ((state != VelocityDeviceState.VELOCITY_STATE_EVENT_DETECTED) && _velocityDeviceStatus.IsSensorConnected == 1)
+                    if ((state != VelocityDeviceState.VELOCITY_STATE_EVENT_DETECTED) && status.IsSensorConnected == 1)
                     {
                         _velocityUsbDevice.SetEventDetection(true);
                     }
@@ -323,7 +323,7 @@ namespace VelocityUSB
                     VelocityDeviceState state = (VelocityDeviceState)status.State;
                     // Detection is left on while the device reports RADIATION_DETECTED, so an
                     // exposure in progress is not switched off. The method still returns 1.
-                    if ((state != VelocityDeviceState.VELOCITY_STATE_RADIATION_DETECTED) && _velocityDeviceStatus.IsSensorConnected == 1)
+                    if ((state != VelocityDeviceState.VELOCITY_STATE_RADIATION_DETECTED) && status.IsSensorConnected == 1)
                     {
                         _velocityUsbDevice.SetEventDetection(false);
                     }
