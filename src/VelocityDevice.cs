@@ -138,8 +138,6 @@ namespace VelocityUSB
 
             if (null != _velocityUsbDevice)
             {
-                Exception usbException = null;
-
                 // The LED is put back to the power-on state before the handle is released. A
                 // failure is only logged, so Dispose still runs.
                 try
@@ -148,8 +146,7 @@ namespace VelocityUSB
                 }
                 catch (Exception e)
                 {
-                    usbException = e;
-                    Log.Error("Encountered exception trying to change LED to Power On State", usbException);
+                    Log.Error("Encountered exception trying to change LED to Power On State", e);
                 }
 
                 _velocityUsbDevice?.Dispose();
@@ -397,8 +394,7 @@ namespace VelocityUSB
                 int binning = (IsSensorBinned() == 0) ? 1 : 2;
                 // StringToBSTR allocates unmanaged memory that is handed to the caller through
                 // pVal. The caller owns it and must release it with SysFreeString.
-                char* str = (char*)Marshal.StringToBSTR(string.Format(xmlFormat, version, binning, xmlSensorInfo)).ToPointer();
-                *pVal = str;
+                *pVal = (char*)Marshal.StringToBSTR(string.Format(xmlFormat, version, binning, xmlSensorInfo)).ToPointer();
                 return 1;
             }
 
