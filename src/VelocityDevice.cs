@@ -231,7 +231,7 @@ namespace VelocityUSB
                         case (byte)SensorType.MaximusCamX1F:
                             // MaximusCamX1 types are binned only when the setting is 2. The
                             // default of 1 leaves them unbinned.
-                            bool shouldBin = ((new CDRSettings().GetIntSetting("SynergyUSB", "MAXIMUS_BINNED_MODE", 1) == 2) ? true : false);
+                            bool shouldBin = (new CDRSettings().GetIntSetting("SynergyUSB", "MAXIMUS_BINNED_MODE", 1) == 2);
                             _shouldBinSensor = (shouldBin ? 1 : 0);
                             break;
 
@@ -340,7 +340,7 @@ namespace VelocityUSB
             // The byte at offset 36 of scan_data replaces the binning choice made in
             // ConfigureSensorBinning, so whichever runs last wins. A null buffer sets it to 0 (not
             // binned).
-            _shouldBinSensor = (scan_data != null ? *(byte*)((IntPtr)scan_data + 36) : 0);
+            _shouldBinSensor = (scan_data != null ? ((byte*)scan_data)[36] : 0);
             Log.InfoFormat("set_auto_acquire: Sensor Binning Mode: {0}", _shouldBinSensor);
             if (auto_on != 0)
             {
@@ -414,7 +414,7 @@ namespace VelocityUSB
         #region IDisposable Support
 
         // This code added to correctly implement the disposable pattern.
-        protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
+        protected virtual void Dispose(bool disposing)
         {
             // There is no finalizer, so all cleanup happens on the disposing path. A call with
             // false does nothing.
