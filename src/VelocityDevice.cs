@@ -162,7 +162,7 @@ namespace VelocityUSB
             {
                 if (null != _velocityUsbDevice)
                 {
-                    Log.InfoFormat("Velocity device disconnected");
+                    Log.Info("Velocity device disconnected");
                     DeleteVelocityUsbDevice();
                 }
             }
@@ -202,8 +202,8 @@ namespace VelocityUSB
                     if (null != sensorInfo)
                     {
                         Log.InfoFormat("Connected Sensor Info - Serial: {0}, Size: {1}, Type: {2}, Oem: {3}, Version: {4}.{5}, Dims: {6}x{7}",
-                            sensorInfo.Serial, _cachedSensorInfo.Size, _cachedSensorInfo.Type, _cachedSensorInfo.Oem,
-                            (_cachedSensorInfo.FirmwareVersion >> 8), (_cachedSensorInfo.FirmwareVersion & 0xFF), _cachedSensorInfo.Width, _cachedSensorInfo.Height
+                            sensorInfo.Serial, sensorInfo.Size, sensorInfo.Type, sensorInfo.Oem,
+                            (sensorInfo.FirmwareVersion >> 8), (sensorInfo.FirmwareVersion & 0xFF), sensorInfo.Width, sensorInfo.Height
                             );
                     }
                 }
